@@ -1,0 +1,12 @@
+namespace DorvaRa.Core.Exceptions
+{
+    public class PayNumberException : PaymentException
+    {
+        public PayNumberException():base("Неправильный номер абонента")
+        {
+        }
+        public PayNumberException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorvaRa.Core.Exceptions
+{
+    public class PayTypeException : PaymentException
+    {
+        public PayTypeException():base("Неопределен провайдер сотовой связи")
+        {
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using Android.Content;
+using Android.Views;
+using Android.Widget;
+
+namespace DorvaRa.Droid.Helpers
+{
+    public class CustomMessage
+    {
+        /// <summary>
+        /// Both toasts are short and centred; only the background drawable differs between error
+        /// and warning.
+        /// </summary>
+        public static void ShowError(Context context, string text)
+        {
+            var toast = Toast.MakeText(context, text, ToastLength.Short);
+            // Toast.View is null for text toasts on newer Android versions, so this line depends
+            // on the platform keeping the legacy view.
+            toast.View.SetBackgroundResource(Resource.Drawable.toast_error);
+            toast.SetGravity(GravityFlags.Center, 0, 0);
+            toast.Show();
+        }
+
+        public static void ShowWarning(Context context, string text)
+        {
+            var toast = Toast.MakeText(context, text, ToastLength.Short);
+            toast.View.SetBackgroundResource(Resource.Drawable.toast_warning);
+            toast.SetGravity(GravityFlags.Center, 0, 0);
+            toast.Show();
+        }
+    }
+}
