@@ -37,11 +37,20 @@ namespace DorvaRa.Core.PersistenceModel
         ptsPSCBlackListResOk = 0x0050,
         ptsPSCBlackListResErr = 0x0060,
 
+        ptsMaskAnswered = ptsPSCMask,
+
         ptsPayRepeatMask = 0x0F00,
         ptsPayRepeatFromDeposit = 0x0100,
 
         ptsPayFromExtAppMask = 0xF000,
-        ptsPayFromDorvaraClient = 0x1000
+        ptsPayFromDorvaraClient = 0x1000,
+
+        ptsMaskState = 0xF0000,
+        ptsWriteReq = 0x10000,
+        ptsSended = 0x20000,
+        ptsArhived = 0x30000,
+
+        ptsErr = 0x100000
     };
 
 }

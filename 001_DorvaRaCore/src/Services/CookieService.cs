@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using DorvaRa.Core.DataAccess;
 using DorvaRa.Core.PersistenceModel;
+using Cookie = DorvaRa.Core.PersistenceModel.Cookie;
 
 namespace DorvaRa.Core.Services
 {

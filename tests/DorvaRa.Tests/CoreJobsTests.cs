@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace DorvaRa.Tests
+{
+    public class CoreJobsTests
+    {
+        [Fact]
+        public void Placeholder() { }
+    }
+}
