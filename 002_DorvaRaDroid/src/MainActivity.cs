@@ -290,10 +290,10 @@ namespace DorvaRa.Droid
             using (IDataConnection connection = dbSession.CreateConnection())
             {
                 DateTime nowWithOffset = DateTime.Now.AddHours(-48);
-                // Only payments with status Unsent are counted. The status is cast to int on both
+                // Only payments with status New are counted. The status is cast to int on both
                 // sides so the SQLite-net query compares plain integers. For example, 12 unsent
                 // rows make the counter show "Отложеных 12" on an orange background.
-                PaysPostponed = connection.Table<Payment>().Where(x => (int)x.Status == (int)PaymentStatus.Unsent).Count();
+                PaysPostponed = connection.Table<Payment>().Where(x => (int)x.Status == (int)PaymentStatus.New).Count();
             }
         }
 
@@ -349,9 +349,9 @@ namespace DorvaRa.Droid
                 return;
             }
 
-            // If the service is in any state other than Disconnected it is only stopped here, not
+            // If the service is in any state other than None it is only stopped here, not
             // restarted. The printer icon then follows the service's state events.
-            if (printingCommunicationService.State != PrintingCommunicationState.Disconnected)
+            if (printingCommunicationService.State != PrintingCommunicationState.None)
             {
                 printingCommunicationService.Stop();
                 return;
@@ -380,9 +380,6 @@ namespace DorvaRa.Droid
         {
             switch (e.State)
             {
-                case PrintingCommunicationState.Disconnected:
-                    imgPrinterStatus.SetImageResource(Resource.Drawable.not_connected);
-                    break;
                 case PrintingCommunicationState.Connected:
                     imgPrinterStatus.SetImageResource(Resource.Drawable.connected);
                     break;
@@ -392,7 +389,7 @@ namespace DorvaRa.Droid
                 case PrintingCommunicationState.WaitingState:
                     imgPrinterStatus.SetImageResource(Resource.Drawable.waiting);
                     break;
-                case PrintingCommunicationState.Stopped:
+                case PrintingCommunicationState.None:
                     imgPrinterStatus.SetImageResource(Resource.Drawable.not_connected);
 
                     // When the service has stopped and Bluetooth is now off, it is stopped
@@ -489,10 +486,10 @@ namespace DorvaRa.Droid
 
         public void RemotePaymentUpdated(object? sender, RemotePaymentEventArgs e)
         {
-            // The list is refreshed when some payments changed, or on the first pass with no
-            // changes, so the counter is correct right after start. While PaymentsActivity is open
-            // it refreshes itself; otherwise only the counter here is recounted.
-            if (e.UpdatedCount > 0 || (e.UpdatedCount == 0 && e.IterNum == 0))
+            // The list is refreshed when some payments changed, or on the first pass (IterNum 1)
+            // with no changes, so the counter is correct right after start. While PaymentsActivity is
+            // open it refreshes itself; otherwise only the counter here is recounted.
+            if (e.UpdatedCount > 0 || (e.UpdatedCount == 0 && e.IterNum == 1))
             {
                 if (PaymentsActivity.Instance != null)
                 {
@@ -525,7 +522,7 @@ namespace DorvaRa.Droid
         {
             try
             {
-                ServerUtils.ServerUri? serverUri = await serverCommands.LogoutAsync();
+                Core.ServerUtils.ServerUri? serverUri = await serverCommands.LogoutAsync();
                 if (serverUri != null)
                 {
                     // A non-null server address means the logout went through; an immediate ping
@@ -753,7 +750,7 @@ namespace DorvaRa.Droid
 
                     // обновим список отложенных платежей
                     // если платеж не был отправлен на сервер, то его в любом случае нужно отобразить в списке
-                    if (OffLine || payResult.Result != PaymentResult.Success)
+                    if (OffLine || payResult.Result != PaymentResult.Ok)
                     {
                         // обновим список отложенных платежей
                         CustomerPaymentsListing();
@@ -776,7 +773,7 @@ namespace DorvaRa.Droid
             // The signing voucher is printed as soon as the confirm screen is shown, before the
             // operator presses OK, so it prints even if the payment is later cancelled with the
             // back button. Spaces are removed from the number and sum before printing.
-            PrintVoucher(VoucherType.Signing, new PayResultModel(PaymentResult.Success, null, -1) 
+            PrintVoucher(VoucherType.Signing, new PayResultModel(PaymentResult.Ok, null, -1) 
             { 
                 PayNumber = PayNumber.DeleteSpaces(),
                 PaySum = PaySum.DeleteSpaces(), 
@@ -790,7 +787,7 @@ namespace DorvaRa.Droid
 
             TextView tvPayResult = view.FindViewById<TextView>(Resource.Id.tvPayResult);
             tvPayResult.Text = payResult.Description;
-            tvPayResult.SetBackgroundColor(payResult.Result == PaymentResult.Success ? Color.LightGreen : Color.LightPink);
+            tvPayResult.SetBackgroundColor(payResult.Result == PaymentResult.Ok ? Color.LightGreen : Color.LightPink);
 
             TextView tvPayNumber = view.FindViewById<TextView>(Resource.Id.tvPayNumber);
             TextView tvPaySum = view.FindViewById<TextView>(Resource.Id.tvPaySum);

@@ -13,9 +13,9 @@ namespace DorvaRa.Droid.Helpers
         public static void ShowError(Context context, string text)
         {
             var toast = Toast.MakeText(context, text, ToastLength.Short);
-            // Toast.View is null for text toasts on newer Android versions, so this line depends
-            // on the platform keeping the legacy view.
-            toast.View.SetBackgroundResource(Resource.Drawable.toast_error);
+            // Toast.View is null for text toasts on Android 11 and later, so there the toast keeps
+            // the system background.
+            toast.View?.SetBackgroundResource(Resource.Drawable.toast_error);
             toast.SetGravity(GravityFlags.Center, 0, 0);
             toast.Show();
         }
@@ -23,7 +23,7 @@ namespace DorvaRa.Droid.Helpers
         public static void ShowWarning(Context context, string text)
         {
             var toast = Toast.MakeText(context, text, ToastLength.Short);
-            toast.View.SetBackgroundResource(Resource.Drawable.toast_warning);
+            toast.View?.SetBackgroundResource(Resource.Drawable.toast_warning);
             toast.SetGravity(GravityFlags.Center, 0, 0);
             toast.Show();
         }

@@ -41,7 +41,7 @@ namespace DorvaRa.Droid.Helpers
         /// <summary>
         /// Either callback may be null; the null-conditional calls make that a no-op.
         /// </summary>
-        public static void Confirmation(Context context, string message, Action actionOk, Action actionCancel)
+        public static void Confirmation(Context context, string message, Action actionOk, Action actionCancel = null)
         {
             AlertDialog.Builder builder = new AlertDialog.Builder(context);
 

@@ -65,14 +65,14 @@ namespace DorvaRa.Droid.Services
         private void PaymentStatusCTT_CellFormatting(PayStatus payStatus, TextView textView)
         {
             Color color;
-            switch (payStatus & PayStatus.PayStat_S0_Mask)
+            switch (payStatus & PayStatus.ptsCTTMask)
             {
-                case PayStatus.PayStat_S0_Undef: color = new Color(-13369853); break;
-                case PayStatus.PayStat_S0_Postponed: color = new Color(PayStatusColor.PayStat_Postponed); break;
-                case PayStatus.PayStat_S0_PostConfirmStart: color = new Color(PayStatusColor.PayStat_PostCnfrmStrt); break;
-                case PayStatus.PayStat_S0_PostConfirmFinish: color = new Color(PayStatusColor.PayStat_PostCnfrmFin); break;
-                case PayStatus.PayStat_S0_BlackListResultOk: color = new Color(PayStatusColor.PayStat_BlackListResOk); break;
-                case PayStatus.PayStat_S0_BlackListResultErr: color = new Color(PayStatusColor.PayStat_BlackListResErr); break;
+                case PayStatus.ptsCTTConfirmed: color = new Color(-13369853); break;
+                case PayStatus.ptsCTTPostponed: color = new Color(PayStatusColor.PayStat_Postponed); break;
+                case PayStatus.ptsCTTPostCnfrmStrt: color = new Color(PayStatusColor.PayStat_PostCnfrmStrt); break;
+                case PayStatus.ptsCTTPostCnfrmFin: color = new Color(PayStatusColor.PayStat_PostCnfrmFin); break;
+                case PayStatus.ptsCTTBlackListResOk: color = new Color(PayStatusColor.PayStat_BlackListResOk); break;
+                case PayStatus.ptsCTTBlackListResErr: color = new Color(PayStatusColor.PayStat_BlackListResErr); break;
                 default: color = new Color(PayStatusColor.PayStat_Undef); break;
             }
 
@@ -88,14 +88,14 @@ namespace DorvaRa.Droid.Services
         private void PaymentStatusPSC_CellFormatting(PayStatus payStatus, TextView textView)
         {
             Color color;
-            switch (payStatus & PayStatus.PayStat_S2_Mask)
+            switch (payStatus & PayStatus.ptsPSCMask)
             {
-                case PayStatus.PayStat_S2_Null: color = new Color(-13369853); break;
-                case PayStatus.PayStat_S2_Postponed: color = new Color(PayStatusColor.PayStat_Postponed); break;
-                case PayStatus.PayStat_S2_PostConfirmStart: color = new Color(PayStatusColor.PayStat_PostCnfrmStrt); break;
-                case PayStatus.PayStat_S2_PostConfirmFinish: color = new Color(PayStatusColor.PayStat_PostCnfrmFin); break;
-                case PayStatus.PayStat_S2_BlackListOk: color = new Color(PayStatusColor.PayStat_BlackListResOk); break;
-                case PayStatus.PayStat_S2_BlackListErr: color = new Color(PayStatusColor.PayStat_BlackListResErr); break;
+                case PayStatus.ptsPSCConfirmed: color = new Color(-13369853); break;
+                case PayStatus.ptsPSCPostponed: color = new Color(PayStatusColor.PayStat_Postponed); break;
+                case PayStatus.ptsPSCPostCnfrmStrt: color = new Color(PayStatusColor.PayStat_PostCnfrmStrt); break;
+                case PayStatus.ptsPSCPostCnfrmFin: color = new Color(PayStatusColor.PayStat_PostCnfrmFin); break;
+                case PayStatus.ptsPSCBlackListResOk: color = new Color(PayStatusColor.PayStat_BlackListResOk); break;
+                case PayStatus.ptsPSCBlackListResErr: color = new Color(PayStatusColor.PayStat_BlackListResErr); break;
                 default: color = new Color(PayStatusColor.PayStat_Undef); break;
             }
 
@@ -110,9 +110,9 @@ namespace DorvaRa.Droid.Services
         private void PaymentStatusExtApp_CellFormatting(PayStatus payStatus, TextView textView)
         {
             Color color;
-            switch (payStatus & PayStatus.PayStat_ExtAppMask)
+            switch (payStatus & PayStatus.ptsPayFromExtAppMask)
             {
-                case PayStatus.PayStat_ExtAppDorvaRaClient: color = new Color(PayStatusColor.PayStat_ExtAppDorvaRaClient); break;
+                case PayStatus.ptsPayFromDorvaraClient: color = new Color(PayStatusColor.PayStat_ExtAppDorvaRaClient); break;
                 default: color = new Color(PayStatusColor.PayStat_ExtAppNone); break;
             }
 

@@ -12,7 +12,9 @@ namespace DorvaRa.Core.Services.Printing
         HardFault,
         Connecting,
         Connected,
-        DataSending
+        DataSending,
+        NeedPaper,
+        WaitingState
     }
     
     public interface IPrintingCommunicationService: IDisposable

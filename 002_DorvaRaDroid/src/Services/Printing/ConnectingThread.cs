@@ -43,7 +43,7 @@ namespace DorvaRa.Droid.Services.Printing
             this.owner = owner;
             cancel = false;
             mmSocket = null;
-            RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Stopped));
+            RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.None));
         }
 
         public void Start() => StartCore();
@@ -58,7 +58,7 @@ namespace DorvaRa.Droid.Services.Printing
                 delayToken.Cancel();
 
             CloseSocket();
-            RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Stopped));
+            RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.None));
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace DorvaRa.Droid.Services.Printing
             {
                 while (!cancel)
                 {
-                    RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Initializing));
+                    RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Connecting));
 
                     // Every pass waits first, so consecutive attempts are spaced by the delay set
                     // by the previous outcome.
@@ -138,7 +138,7 @@ namespace DorvaRa.Droid.Services.Printing
                 catch (IOException ioex)
                 {
                     RaiseServerExceptionEvent(ioex);
-                    RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Error));
+                    RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.HardFault));
                 }
             }
 
@@ -154,7 +154,7 @@ namespace DorvaRa.Droid.Services.Printing
             catch (IOException ioex)
             {
                 RaiseServerExceptionEvent(ioex);
-                RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Error));
+                RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.HardFault));
                 // A failed connect drops the socket so the next pass creates a new one.
                 CloseSocketCore();
             }
@@ -198,7 +198,7 @@ namespace DorvaRa.Droid.Services.Printing
 
         private void CloseSocket()
         {
-            RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Stopped));
+            RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.None));
             CloseSocketCore();
         }
 
@@ -216,11 +216,11 @@ namespace DorvaRa.Droid.Services.Printing
 
             try
             {
-                // The first write and every fourth after it skip the OutputStreamEdit/Connected
+                // The first write and every fourth after it skip the DataSending/Connected
                 // status pair.
                 if (changeStatusDelaying % 4 != 0)
                 {
-                    RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.OutputStreamEdit));
+                    RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.DataSending));
                 }
                 await mmSocket.OutputStream.WriteAsync(buffer, 0, buffer.Length);
                 mmSocket.OutputStream.Flush();

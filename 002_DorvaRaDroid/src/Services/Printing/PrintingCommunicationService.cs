@@ -32,12 +32,12 @@ namespace DorvaRa.Droid.Services.Printing
         {
             get
             {
-                // Any live connecting thread that is not connected is reported as Initializing,
+                // Any live connecting thread that is not connected is reported as Connecting,
                 // including while it waits to retry.
                 if (connectingThread != null)
-                    return connectingThread.IsConnected ? PrintingCommunicationState.Connected : PrintingCommunicationState.Initializing;
+                    return connectingThread.IsConnected ? PrintingCommunicationState.Connected : PrintingCommunicationState.Connecting;
                 else
-                    return PrintingCommunicationState.Stopped;
+                    return PrintingCommunicationState.None;
             }
         }
 
@@ -72,7 +72,7 @@ namespace DorvaRa.Droid.Services.Printing
             Guard.Requires<string>(deviceName, nameof(deviceName));
 
             // Stopped is raised first so listeners reset even if the start fails.
-            ChangeDeviceStatus(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Stopped));
+            ChangeDeviceStatus(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.None));
 
             if (mBtAdapter == null || !mBtAdapter.IsEnabled)
                 return false;
@@ -94,7 +94,7 @@ namespace DorvaRa.Droid.Services.Printing
 
         public void Stop()
         {
-            ChangeDeviceStatus(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Stopped));
+            ChangeDeviceStatus(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.None));
 
             if (connectingThread != null)
             {
