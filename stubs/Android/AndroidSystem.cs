@@ -126,7 +126,6 @@ namespace Android.App
             activity.Create();
             var menu = new Android.Views.Menu();
             if (activity.OnCreateOptionsMenu(menu)) activity.Menu = menu;
-            activity.Start();
         }
 
         internal static void Close(Activity activity)
@@ -137,7 +136,6 @@ namespace Android.App
             activity.Destroy();
             if (activity.RequestCode >= 0)
                 Deliver(activity.Caller, activity.RequestCode, activity.ResultCode, activity.ResultData);
-            if (Top == activity.Caller) activity.Caller?.Resume();
         }
 
         static void Deliver(Activity caller, int requestCode, Result result, Intent data)

@@ -9,7 +9,7 @@ using Android.Views;
 
 namespace Android.App
 {
-    public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
+    public enum Result { Canceled = 0, Ok = -1 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActivityAttribute : Attribute
@@ -35,8 +35,6 @@ namespace Android.App
 
         public Application(IntPtr javaReference, JniHandleOwnership transfer) { }
 
-        public static Context Context => AndroidSystem.Application;
-
         public virtual void OnCreate() { }
     }
 
@@ -57,21 +55,14 @@ namespace Android.App
         public ScreenOrientation RequestedOrientation { get; set; }
         public Window Window { get; }
         public MenuInflater MenuInflater => new MenuInflater(this);
-        public bool IsFinishing { get; private set; }
         internal View ContentView => content;
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
-        protected virtual void OnStart() { }
-        protected virtual void OnResume() { }
-        protected virtual void OnPause() { }
-        protected virtual void OnStop() { }
         protected virtual void OnDestroy() { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
 
         internal void Create() => OnCreate(null);
-        internal void Start() { OnStart(); OnResume(); }
-        internal void Resume() => OnResume();
-        internal void Destroy() { OnPause(); OnStop(); OnDestroy(); }
+        internal void Destroy() => OnDestroy();
         internal void ActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
         public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
@@ -79,8 +70,6 @@ namespace Android.App
         public virtual void OnBackPressed() => Finish();
 
         public void SetContentView(int layoutResID) => content = LayoutInflater.From(this).Inflate(layoutResID, null);
-
-        public void SetContentView(View view) => content = view;
 
         public T FindViewById<T>(int id) where T : View => content?.FindViewById<T>(id);
 
@@ -104,7 +93,6 @@ namespace Android.App
 
         public virtual void Finish()
         {
-            IsFinishing = true;
             AndroidSystem.Post(() => AndroidSystem.Close(this));
         }
     }
@@ -144,16 +132,12 @@ namespace Android.App
             public Builder(Context context) => dialog.Context = context;
 
             public Builder SetTitle(string title) { dialog.Title = title; return this; }
-            public Builder SetTitle(int titleId) => SetTitle(Res.GetString(titleId));
             public Builder SetMessage(string message) { dialog.Message = message; return this; }
-            public Builder SetMessage(int messageId) => SetMessage(Res.GetString(messageId));
             public Builder SetView(View view) { dialog.View = view; return this; }
-            public Builder SetCancelable(bool cancelable) => this;
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.Positive = (text, handler); return this; }
             public Builder SetPositiveButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetPositiveButton(Res.GetString(textId), handler);
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.Negative = (text, handler); return this; }
             public Builder SetNegativeButton(int textId, EventHandler<DialogClickEventArgs> handler) => SetNegativeButton(Res.GetString(textId), handler);
-            public AlertDialog Create() => dialog;
             public AlertDialog Show() { dialog.Show(); return dialog; }
         }
     }

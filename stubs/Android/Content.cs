@@ -10,30 +10,16 @@ namespace Android.Content
     {
         public virtual Context ApplicationContext => AndroidSystem.Application;
         public Res.Resources Resources => Res.Resources.Instance;
-        public string GetString(int resId) => Android.App.Res.GetString(resId);
         public virtual void StartActivity(Intent intent) => AndroidSystem.Post(() => AndroidSystem.Launch(null, intent, -1));
-        public void StartActivity(Type type) => StartActivity(new Intent(this, type));
     }
 
     public class Intent : Java.Lang.Object
     {
-        readonly Dictionary<string, object> extras = new Dictionary<string, object>();
-
-        public Intent() { }
         public Intent(string action) => Action = action;
         public Intent(Context packageContext, Type type) => ComponentType = type;
 
         public string Action { get; set; }
         public Type ComponentType { get; }
-
-        public Intent PutExtra(string name, string value) { extras[name] = value; return this; }
-        public Intent PutExtra(string name, int value) { extras[name] = value; return this; }
-        public Intent PutExtra(string name, bool value) { extras[name] = value; return this; }
-        public Intent PutExtra(string name, long value) { extras[name] = value; return this; }
-        public string GetStringExtra(string name) => extras.TryGetValue(name, out var v) ? v as string : null;
-        public int GetIntExtra(string name, int defaultValue) => extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
-        public bool GetBooleanExtra(string name, bool defaultValue) => extras.TryGetValue(name, out var v) && v is bool b ? b : defaultValue;
-        public long GetLongExtra(string name, long defaultValue) => extras.TryGetValue(name, out var v) && v is long l ? l : defaultValue;
     }
 
     public class DialogClickEventArgs : EventArgs
@@ -80,7 +66,6 @@ namespace Android.Graphics
         public Color(int r, int g, int b) : this(unchecked((int)0xFF000000) | (r << 16) | (g << 8) | b) { }
 
         internal int Argb { get; }
-        public int ToArgb() => Argb;
         public override string ToString() => $"#{Argb:X8}";
 
         public static Color Rgb(int red, int green, int blue) => new Color(red, green, blue);

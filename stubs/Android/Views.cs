@@ -25,7 +25,6 @@ namespace Android.Views
         public Context Context { get; }
         public int Id { get; set; } = NoId;
         public ViewStates Visibility { get; set; }
-        public bool Enabled { get; set; } = true;
         public ViewGroup Parent { get; internal set; }
         public Color? BackgroundColor { get; private set; }
         internal string Kind;
@@ -61,7 +60,6 @@ namespace Android.Views
             children.Add(child);
         }
 
-        public void RemoveView(View view) => children.Remove(view);
         public void RemoveAllViews() => children.Clear();
 
         internal override View Find(int id) => base.Find(id) ?? children.Select(c => c.Find(id)).FirstOrDefault(v => v != null);
@@ -130,8 +128,6 @@ namespace Android.Views
 
     public interface IMenu
     {
-        int Size();
-        IMenuItem GetItem(int index);
         IMenuItem FindItem(int id);
     }
 
@@ -144,8 +140,6 @@ namespace Android.Views
     public class Menu : Java.Lang.Object, IMenu
     {
         internal readonly List<MenuItem> Items = new List<MenuItem>();
-        public int Size() => Items.Count;
-        public IMenuItem GetItem(int index) => Items[index];
         public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
     }
 

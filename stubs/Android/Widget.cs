@@ -45,8 +45,6 @@ namespace Android.Widget
 
     public class LinearLayout : ViewGroup { public LinearLayout(Context context) : base(context) { } }
 
-    public class ScrollView : FrameLayout { public ScrollView(Context context) : base(context) { } }
-
     public class DatePicker : FrameLayout
     {
         public DatePicker(Context context) : base(context) { }
@@ -87,14 +85,10 @@ namespace Android.Widget
             this.objects = objects;
         }
 
-        public ArrayAdapter(Context context, int textViewResourceId, T[] objects) : this(context, textViewResourceId, (IList<T>)objects) { }
-
         public override int Count => objects.Count;
         public override Java.Lang.Object GetItem(int position) => null;
         public override long GetItemId(int position) => position;
         public override View GetView(int position, View convertView, ViewGroup parent) => new TextView(context) { Text = $"{objects[position]}" };
-        public int GetPosition(T item) => objects.IndexOf(item);
-        public void SetDropDownViewResource(int resource) { }
     }
 
     public class ListView : ViewGroup
@@ -120,7 +114,6 @@ namespace Android.Widget
         Toast(string text) => this.text = text;
 
         public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
-        public static Toast MakeText(Context context, int resId, ToastLength duration) => new Toast(Res.GetString(resId));
 
         /// <summary>Null for text toasts, as on Android 11 and later.</summary>
         public View View => null;
