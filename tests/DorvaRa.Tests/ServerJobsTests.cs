@@ -65,7 +65,7 @@ namespace DorvaRa.Tests
             public readonly ServerCommands Commands;
             public readonly PaymentService Payments;
 
-            public Terminal(int port, ServerChannelType channel)
+            public Terminal(int port, ServerChannelType channel, IProxyCommunication proxy)
             {
                 Db = new DbSession(new Platform { DbPath = Folder });
                 Settings = new GlobalSettingsService(Db);
@@ -74,7 +74,7 @@ namespace DorvaRa.Tests
                 settings.ChannelType = channel;
                 Settings.SaveSettings(settings);
                 Cookies = new CookieService(Db);
-                Communication = new ServerCommunication(Settings, Cookies, new ProxyCommunication(Settings));
+                Communication = new ServerCommunication(Settings, Cookies, proxy ?? new ProxyCommunication(Settings));
                 Commands = new ServerCommands(Communication, Cookies);
                 Payments = new PaymentService(Db, Commands);
             }
@@ -94,9 +94,9 @@ namespace DorvaRa.Tests
             }
         }
 
-        private Terminal NewTerminal(ServerChannelType channel = ServerChannelType.Http)
+        private Terminal NewTerminal(ServerChannelType channel = ServerChannelType.Http, IProxyCommunication proxy = null)
         {
-            var terminal = new Terminal(server.Port, channel);
+            var terminal = new Terminal(server.Port, channel, proxy);
             terminals.Add(terminal);
             return terminal;
         }
@@ -308,6 +308,28 @@ namespace DorvaRa.Tests
             Assert.True(((ServerUri)await terminal.LoginAsync()).EqualTo("site", "index"));
             Assert.Equal(User, terminal.Cookies.GetUserName());
             Assert.Equal(1000f, await terminal.Commands.BalanceAsync());
+        }
+
+        private sealed class SilentProxy : IProxyCommunication
+        {
+            public Task<byte[]> Answer;
+            public Task<byte[]> SendAsync(byte[] request) => Answer;
+        }
+
+        [Fact]
+        public void TcpChannel_NoAnswer_PostponesThePaymentWithTheReason()
+        {
+            // ProxyCommunication gives null when no answer comes; HttpClient turns a call that
+            // outlives its timeout into a cancellation.
+            foreach (var answer in new[] { Task.FromResult<byte[]>(null), Task.FromCanceled<byte[]>(new CancellationToken(true)) })
+            {
+                var terminal = NewTerminal(ServerChannelType.Tcp, new SilentProxy { Answer = answer });
+
+                var result = terminal.Payments.DoPay(DateTime.Now, "61234567", "15", User, false);
+
+                Assert.Equal((PaymentResult.ErrUnknown, "Сервер не ответил. Платеж отложен"), (result.Result, result.Description));
+                Assert.Equal(PaymentStatus.New, Assert.Single(terminal.All<Payment>()).Status);
+            }
         }
     }
 }

@@ -77,6 +77,8 @@ namespace DorvaRa.Core.ServerUtils
 
         public static ProxyHttpResponse DeserializeHttpResponse(byte[] data)
         {
+            if (data == null)
+                throw new HttpRequestException("Сервер не ответил.");
             var message = JsonConvert.DeserializeObject<ProxyHttpResponse>(Encoding.UTF8.GetString(data));
             var response = new HttpResponseMessage((HttpStatusCode)message.StatusCode)
             {

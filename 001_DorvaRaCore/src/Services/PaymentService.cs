@@ -67,19 +67,19 @@ namespace DorvaRa.Core.Services
             if (offLine)
                 return new PayResultModel(PaymentResult.ErrCommun, "Нет связи. Платеж отложен", -1, payTimestamp, payNumber, paySum);
 
-            // Blocks on the async call; faults are turned into an ErrUnknown result rather than
+            // Blocks on the async call; faults and timeouts are turned into an ErrUnknown result rather than
             // thrown, so the local record always survives a send failure.
             result = Task.Run(async () => {
                 return await serverCommands.DoPaymentAsync(payNumber_l.ToString(CultureInfo.InvariantCulture), paySum_d.ToString(CultureInfo.InvariantCulture), payTimestamp.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), false);
             }).ContinueWith((t) =>
             {
-                if (!t.IsFaulted)
+                if (!t.IsFaulted && !t.IsCanceled)
                 {
                     if (t.Result != null)
                         return t.Result;
                     return new PayResultModel(PaymentResult.ErrCommun, "Ошибка связи. Платеж отложен", -1, payTimestamp, payNumber, paySum);
                 }
-                Exception ex = t.Exception.Flatten().GetBaseException();
+                Exception ex = t.Exception?.Flatten().GetBaseException() ?? new TimeoutException("Сервер не ответил.");
                 return new PayResultModel(PaymentResult.ErrUnknown, $"{ex.GetBaseException().Message} Платеж отложен", -1, payTimestamp, payNumber, paySum);
             }).Result;
 
