@@ -39,7 +39,7 @@ namespace Android.App
             var q = queue = new BlockingCollection<Action>();
             uiThread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new UiContext());
+                SynchronizationContext.SetSynchronizationContext(new UiContext(q));
                 foreach (var action in q.GetConsumingEnumerable())
                 {
                     try { action(); }
@@ -56,9 +56,11 @@ namespace Android.App
         }
 
         /// <summary>Posts to the UI loop; after it has stopped, posts are dropped.</summary>
-        public static void Post(Action action)
+        public static void Post(Action action) => Post(queue, action);
+
+        internal static void Post(BlockingCollection<Action> q, Action action)
         {
-            try { queue.Add(action); } catch (InvalidOperationException) { }
+            try { q.Add(action); } catch (InvalidOperationException) { }
         }
 
         /// <summary>Runs on the UI thread and waits; an exception is rethrown to the caller.</summary>
@@ -145,9 +147,12 @@ namespace Android.App
         }
     }
 
+    /// <summary>Posts to the loop that made it, so a stopped app's late work stays in its own, stopped loop.</summary>
     class UiContext : SynchronizationContext
     {
-        public override void Post(SendOrPostCallback d, object state) => AndroidSystem.Post(() => d(state));
+        readonly BlockingCollection<Action> queue;
+        public UiContext(BlockingCollection<Action> queue) { this.queue = queue; }
+        public override void Post(SendOrPostCallback d, object state) => AndroidSystem.Post(queue, () => d(state));
         public override void Send(SendOrPostCallback d, object state) => AndroidSystem.Send(() => d(state));
         public override SynchronizationContext CreateCopy() => this;
     }
