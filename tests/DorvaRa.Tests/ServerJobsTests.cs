@@ -118,6 +118,7 @@ namespace DorvaRa.Tests
             var result = await terminal.LoginAsync();
 
             Assert.True(((ServerUri)result).EqualTo("site", "index"));
+            Assert.False(new ServerUri("site", null).EqualTo("site", "index"));
             Assert.Equal(new[] { PaySite.IdentityCookie, PaySite.SessionCookie },
                 terminal.All<Cookie>().Select(x => x.Name).OrderBy(x => x));
             Assert.Equal(User, terminal.Cookies.GetUserName());
@@ -203,6 +204,8 @@ namespace DorvaRa.Tests
             Assert.StartsWith("Чек для подписи\n", signingText);
             Assert.Contains("{PayNumber}", signingText);
             Assert.StartsWith("Чек клиента\n", Encoding.UTF8.GetString(client, 8, client.Length - 8));
+            // The site's 404 page is no file.
+            Assert.Null(await terminal.Communication.DownloadFileAsync("downloads/vouchers/none.tmp"));
         }
 
         [Fact]
@@ -243,6 +246,11 @@ namespace DorvaRa.Tests
                 await Task.Delay(200);
                 ping.ImmediateRequest();
                 Assert.IsType<HttpRequestException>(await failure.Task.WaitAsync(Patience));
+
+                // The callback form hands the failure on as its result.
+                var handed = new TaskCompletionSource<object>();
+                terminal.Communication.SendCommand(new ServerUri(ServerCommands.PaymentControler, ServerCommands.BalanceAction), HttpMethod.Get, null, x => handed.TrySetResult(x));
+                Assert.IsType<HttpRequestException>(await handed.Task.WaitAsync(Patience));
             }
             finally
             {
@@ -282,6 +290,53 @@ namespace DorvaRa.Tests
             var online = PayStatus.ptsSended | PayStatus.ptsCTTConfirmed | PayStatus.ptsPSCConfirmed | PayStatus.ptsPayFromDorvaraClient;
             Assert.Equal((PaymentStatus.Transfered, online), (payments[0].Status, payments[0].PayStatus));
             Assert.Equal((PaymentStatus.External, 66765432L, User), (payments[1].Status, payments[1].PayNumber, payments[1].ClientDorvaRaId));
+        }
+
+        [Fact]
+        public async Task SyncWorker_StopThenStart_LeavesOneLoop()
+        {
+            var terminal = await LoggedIn(NewTerminal());
+            var passes = new List<int>();
+            using (var worker = new PaymentsSynchronizeWorker(terminal.Db, terminal.Commands, terminal.Settings))
+            {
+                worker.OnRemotePaymentUpdated += (s, e) => { lock (passes) passes.Add(e.IterNum); };
+                worker.Start();
+                worker.Resume();
+                while (passes.Count == 0) await Task.Delay(50);
+
+                worker.Stop();
+                worker.Start();
+                worker.Resume();
+
+                // The loop's 10 second period runs out once; a second loop would repeat a pass number.
+                await Task.Delay(11000);
+                lock (passes)
+                {
+                    var afterStart = passes.Skip(1).ToList();
+                    Assert.NotEmpty(afterStart);
+                    Assert.Equal(afterStart.Distinct(), afterStart);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task SyncWorker_DatabaseError_IsAFailedPassAndTheLoopGoesOn()
+        {
+            var terminal = await LoggedIn(NewTerminal());
+            File.WriteAllText(Path.Combine(terminal.Folder, "Dorvara.db"), "not a database");
+            var passes = new List<int>();
+            var second = new TaskCompletionSource<bool>();
+            using (var worker = new PaymentsSynchronizeWorker(terminal.Db, terminal.Commands, terminal.Settings))
+            {
+                worker.OnRemotePaymentUpdated += (s, e) => { lock (passes) { passes.Add(e.UpdatedCount); if (passes.Count == 2) second.TrySetResult(true); } };
+                worker.Start();
+                worker.Resume();
+                while (passes.Count == 0) await Task.Delay(50);
+                worker.ImmediateRequest();
+
+                await second.Task.WaitAsync(Patience);
+                Assert.Equal(new[] { -1, -1 }, passes);
+            }
         }
 
         [Fact]

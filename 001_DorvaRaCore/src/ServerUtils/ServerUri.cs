@@ -133,10 +133,9 @@ namespace DorvaRa.Core.ServerUtils
 
         public bool EqualTo(string controller, string action)
         {
-            // IsOrigin is false if either part is set, so a null part can still be reached by
-            // Equals here.
-            return !IsOrigin && this.controller.Equals(controller, StringComparison.OrdinalIgnoreCase)
-                && this.action.Equals(action, StringComparison.OrdinalIgnoreCase);
+            // IsOrigin is false if either part is set, so the other part may still be null here.
+            return !IsOrigin && string.Equals(this.controller, controller, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(this.action, action, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -110,8 +110,11 @@ namespace DorvaRa.Core.Services
         public void Stop()
         {
             cancel = true;
-            // Resume cancels the pending delay so the loop wakes and sees the cancel flag.
+            // Resume cancels a suspended wait and a running period's wait is cancelled here, so the
+            // loop wakes either way and sees the cancel flag.
             this.Resume();
+            if (this.resume != null && !this.resume.IsCancellationRequested)
+                this.resume.Cancel();
         }
 
         public void Start()
@@ -120,7 +123,9 @@ namespace DorvaRa.Core.Services
             // Starts suspended, so the loop waits indefinitely until Resume or ImmediateRequest
             // cancels the delay.
             this.Suspend();
-            this.StartCore();
+            // A loop that has not ended since Stop carries on, so two loops never sync at once.
+            if (this.resume == null)
+                this.StartCore();
         }
 
         private async void StartCore()
@@ -174,13 +179,20 @@ namespace DorvaRa.Core.Services
                         loopPeriod = 1000;
                     }
 
+                    // A database error skips the cleanup, or counts the pass as failed as a failed
+                    // request does, and the loop goes on.
                     if (iterNum == 1) // Первая итерация
-                        this.CleanPayments();
+                    {
+                        try { this.CleanPayments(); }
+                        catch (Exception) { }
+                    }
 
                     // Every fifth iteration the query start moves 5 hours earlier to catch late
                     // status changes.
                     bool moreWideDateRange = (iterNum % 5 == 0);
-                    ResultRemotePaymentsSynchr result = await SychronizeRemotePayments(currentPageRemotePaymentsSynchr, pageSize, moreWideDateRange);
+                    ResultRemotePaymentsSynchr result;
+                    try { result = await SychronizeRemotePayments(currentPageRemotePaymentsSynchr, pageSize, moreWideDateRange); }
+                    catch (Exception) { result = new ResultRemotePaymentsSynchr(currentPageRemotePaymentsSynchr, -1); }
                     RaiseRemotePaymentUpdatedEvent(result.UpdatedCount, iterNum);
                     // A page advance with readPageCount still positive, or with updates, keeps
                     // paging every 10 seconds; a page with updates allows one more read. Otherwise

@@ -31,7 +31,10 @@ namespace DorvaRa.Core.Services
 
         private async void SendCommandSyncCore(ServerUri serverUri, HttpMethod method, HttpContent content, Action<object> onCompleted)
         {
-            var result=await this.SendCommandAsync(serverUri, method, content);
+            // A failure is handed to onCompleted as the result; thrown here it would end the process.
+            object result;
+            try { result=await this.SendCommandAsync(serverUri, method, content); }
+            catch (Exception exception) { result=exception; }
 
             onCompleted.Invoke(result);
         }
@@ -147,6 +150,8 @@ namespace DorvaRa.Core.Services
 
                         using (var response=await httpClient.GetAsync(filePath, HttpCompletionOption.ResponseHeadersRead))
                         {
+                            // An error page (404, 403, 500) is no file: it ends in the null below.
+                            response.EnsureSuccessStatusCode();
                             return await response.Content.ReadAsByteArrayAsync();
                         }
                     }
