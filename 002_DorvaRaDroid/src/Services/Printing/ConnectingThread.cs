@@ -223,7 +223,8 @@ namespace DorvaRa.Droid.Services.Printing
                     RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.DataSending));
                 }
                 await mmSocket.OutputStream.WriteAsync(buffer, 0, buffer.Length);
-                mmSocket.OutputStream.Flush();
+                // The listen loop may have closed and cleared the socket while the write was awaited.
+                mmSocket?.OutputStream.Flush();
                 if (changeStatusDelaying % 4 != 0)
                 {
                     RaiseDeviceStatusChanged(this, new PrintingCommunicationStateChangedEventArgs(PrintingCommunicationState.Connected));

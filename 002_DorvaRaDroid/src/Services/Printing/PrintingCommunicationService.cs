@@ -77,9 +77,9 @@ namespace DorvaRa.Droid.Services.Printing
             if (mBtAdapter == null || !mBtAdapter.IsEnabled)
                 return false;
 
-            // An earlier thread is stopped before its replacement is created, leaving only one
-            // loop touching a device.
-            connectingThread?.Stop();
+            // An earlier thread is stopped, unsubscribed and dropped before its replacement is
+            // created, leaving only one loop touching a device.
+            Stop();
 
             var device = mBtAdapter.BondedDevices.FirstOrDefault(x => deviceName.Equals(x.Name));
             if (device == null)
