@@ -14,10 +14,9 @@ namespace DorvaRa.Core.PersistenceModel
         public static IEnumerable<Type> GetTables()
         {
             var assembly = typeof(DataEntity).GetTypeInfo().Assembly;
-            var commandHandlerOpenGenericType = typeof(DataEntity);
 
             return assembly.DefinedTypes
-                .Where(x => x.BaseType == commandHandlerOpenGenericType)
+                .Where(x => x.BaseType == typeof(DataEntity))
                 .Select(x => x.AsType());
         }
     }

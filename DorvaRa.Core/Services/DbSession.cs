@@ -13,7 +13,7 @@ namespace DorvaRa.Core.Services
 
         public DbSession(IDataStoragePlatform dataStoragePlatform)
         {
-            this.dbPath = Path.Combine(dataStoragePlatform.DbPath, "Dorvara.db");
+            this.dbPath = Path.Combine(dataStoragePlatform.DbPath, ApplSettings.DbFilename);
             UpdateSchema();
         }
 

@@ -89,12 +89,12 @@ namespace DorvaRa.Core.Services
             {
                 using (IDataConnection dataStorage = dbSession.CreateConnection())
                 {
-                    Payment existingPayment1 = PaymentHelper.FindPayment(dataStorage, payType, payNumber_l, payTimestamp, 2);
-                    if (existingPayment1 != null)
+                    Payment sentPayment = PaymentHelper.FindPayment(dataStorage, payType, payNumber_l, payTimestamp, 2);
+                    if (sentPayment != null)
                     {
-                        existingPayment1.PayId = result.PayID;
-                        existingPayment1.Status = PaymentStatus.Transfered;
-                        dataStorage.Update(existingPayment1);
+                        sentPayment.PayId = result.PayID;
+                        sentPayment.Status = PaymentStatus.Transfered;
+                        dataStorage.Update(sentPayment);
                         dataStorage.CommitChanges();
                     }
                 }

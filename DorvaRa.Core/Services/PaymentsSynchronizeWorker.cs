@@ -236,12 +236,11 @@ namespace DorvaRa.Core.Services
 
         /// <summary>
         /// A status counts as normal only when its state bits are one of the four listed states and
-        /// its answered bits are 0x10, 0x40, 0x50 or 0x60.
+        /// its answered bits are PSC confirmed, post-confirm finished or a black-list result.
         /// </summary>
         private bool PayStatusIsNormal(PayStatus payStatus)
         {
-            PayStatus localStatus = payStatus;
-            int state = (int)(localStatus & PayStatus.ptsMaskState);
+            int state = (int)(payStatus & PayStatus.ptsMaskState);
 
             switch (state)
             {
@@ -254,14 +253,14 @@ namespace DorvaRa.Core.Services
                     return false;
             }
 
-            int answered = (int)(localStatus & PayStatus.ptsMaskAnswered);
+            int answered = (int)(payStatus & PayStatus.ptsMaskAnswered);
 
             switch (answered)
             {
-                case 0x10:
-                case 0x40:
-                case 0x50:
-                case 0x60:
+                case (int)PayStatus.ptsPSCConfirmed:
+                case (int)PayStatus.ptsPSCPostCnfrmFin:
+                case (int)PayStatus.ptsPSCBlackListResOk:
+                case (int)PayStatus.ptsPSCBlackListResErr:
                     return true;
             }
 
@@ -277,7 +276,7 @@ namespace DorvaRa.Core.Services
             using (IDataConnection dataStorage = this.dbSession.CreateConnection())
             {
                 DateTime PayTimestampStart = fetchOnlyErr ? DateTime.Now.AddDays(-7) : DateTime.MinValue; // Только за последние 7 дней
-                return dataStorage.Table<Payment>().Where(x => x.PayTimestamp >= PayTimestampStart).AsEnumerable().Where(x => !fetchOnlyErr || x.Status == 0 || !this.PayStatusIsNormal(x.PayStatus)).OrderBy(x => x.PayTimestamp).FirstOrDefault();
+                return dataStorage.Table<Payment>().Where(x => x.PayTimestamp >= PayTimestampStart).AsEnumerable().Where(x => !fetchOnlyErr || x.Status == PaymentStatus.New || !this.PayStatusIsNormal(x.PayStatus)).OrderBy(x => x.PayTimestamp).FirstOrDefault();
             }
         }
 

@@ -123,14 +123,14 @@ namespace DorvaRa.Core.Services
 
         public async Task<DailyReportModel> DailyReportAsync(DateTime paymentsDay)
         {
-            var d=new Dictionary<string, string>
+            var data=new Dictionary<string, string>
             {
                 { "DAILYREP_DAY", paymentsDay.ToString("dd.MM.yyyy") }
             };
 
-            var uri=new ServerUri(PaymentControler, DailyReportAction, d);
-            var x=await serverCommunication.SendCommandAsync(uri, HttpMethod.Get, null);
-            var s=x as string;
+            var uri=new ServerUri(PaymentControler, DailyReportAction, data);
+            var result=await serverCommunication.SendCommandAsync(uri, HttpMethod.Get, null);
+            var s=result as string;
             if (s!=null)
                 return Json.Decode<DailyReportModel>(s);
 
@@ -142,8 +142,8 @@ namespace DorvaRa.Core.Services
             try
             {
                 var uri=new ServerUri(SettingsControler, AssocServerNameAction);
-                var x=await serverCommunication.SendCommandAsync(uri, HttpMethod.Get, null);
-                var s=x as string;
+                var result=await serverCommunication.SendCommandAsync(uri, HttpMethod.Get, null);
+                var s=result as string;
                 if (s!=null)
                 {
                     var json=Json.Decode<string, string>(s);
@@ -160,17 +160,17 @@ namespace DorvaRa.Core.Services
 
         public async Task<byte[]> DownloadVoucherTemplate(VoucherType voucherType)
         {
-            var acn=await AssocServerNameAsync();
-            if (string.IsNullOrEmpty(acn))
+            var assocServerName=await AssocServerNameAsync();
+            if (string.IsNullOrEmpty(assocServerName))
                 return null;
 
-            var fileName=$"downloads/vouchers/{acn}_{voucherType}.tmp";
+            var fileName=$"downloads/vouchers/{assocServerName}_{voucherType}.tmp";
 
-            var bb=await serverCommunication.DownloadFileAsync(fileName);
-            if (!DownloadFileHelper.Check(bb))
+            var template=await serverCommunication.DownloadFileAsync(fileName);
+            if (!DownloadFileHelper.Check(template))
                 return null;
 
-            return bb;
+            return template;
         }
     }
 }

@@ -43,15 +43,15 @@ namespace DorvaRa.Core.Services
         {
             message=null;
 
-            var x=Json.Decode<string, object>(json);
-            if (x==null)
+            var fields=Json.Decode<string, object>(json);
+            if (fields==null)
                 return false;
 
-            if (!x.TryGetValue("error_code", out var value))
+            if (!fields.TryGetValue("error_code", out var value))
                 return false;
             if (!int.TryParse(value.ToString(), out var errorCode))
                 return false;
-            if (!x.TryGetValue("error_message", out value))
+            if (!fields.TryGetValue("error_message", out value))
                 return false;
             if (value==null)
                 return false;
@@ -96,8 +96,8 @@ namespace DorvaRa.Core.Services
                             //  Ошибки у бекенда
                             if (response.StatusCode==HttpStatusCode.InternalServerError)
                             {
-                                var x=await response.Content.ReadAsStringAsync();
-                                if (!this.ParseError(x, out var message))
+                                var json=await response.Content.ReadAsStringAsync();
+                                if (!this.ParseError(json, out var message))
                                     return response.EnsureSuccessStatusCode();
 
                                 throw new HttpRequestException(message);

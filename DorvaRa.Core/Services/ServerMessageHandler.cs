@@ -29,15 +29,15 @@ namespace DorvaRa.Core.Services
             HttpResponseMessage responseMessage;
             if (settings.ChannelType==ServerChannelType.Tcp)
             {
-                var bytes=await ProxyServerMessages.SerializeHttpRequest(
+                var requestBytes=await ProxyServerMessages.SerializeHttpRequest(
                     request, this.CookieContainer);
 
-                var bb=await proxyCommunication.SendAsync(bytes);
+                var responseBytes=await proxyCommunication.SendAsync(requestBytes);
 
-                var x=ProxyServerMessages.DeserializeHttpResponse(bb);
-                responseMessage=x.HttpResponseMessage;
+                var proxyResponse=ProxyServerMessages.DeserializeHttpResponse(responseBytes);
+                responseMessage=proxyResponse.HttpResponseMessage;
 
-                var ub=new UriBuilder
+                var siteUriBuilder=new UriBuilder
                 {
                     Host=request.RequestUri.Host,
                     Scheme=request.RequestUri.Scheme,
@@ -45,15 +45,15 @@ namespace DorvaRa.Core.Services
                 };
 
                 this.CookieContainer=new CookieContainer();
-                foreach (var cookie in x.Cookies)
+                foreach (var cookie in proxyResponse.Cookies)
                 {
-                    var c=new Cookie
+                    var netCookie=new Cookie
                     {
                         Name=cookie.Name,
                         Value=cookie.Value,
                         Expires=cookie.Expires,
                     };
-                    this.CookieContainer.Add(ub.Uri, c);
+                    this.CookieContainer.Add(siteUriBuilder.Uri, netCookie);
                 }
             }
             else

@@ -19,8 +19,7 @@ namespace DorvaRa.Core.Services.Settings
                 var dictionary=LoadGlobalSettingEntities(dataStorage)
                     .ToDictionary(s => s.Key, s => s.Value)
                 ;
-                var settings=new GlobalSettings(dictionary);
-                return settings;
+                return new GlobalSettings(dictionary);
 
             }
         }
