@@ -289,11 +289,9 @@ namespace DorvaRa.Droid
         {
             using (IDataConnection connection = dbSession.CreateConnection())
             {
-                DateTime nowWithOffset = DateTime.Now.AddHours(-48);
-                // Only payments with status New are counted. The status is cast to int on both
-                // sides so the SQLite-net query compares plain integers. For example, 12 unsent
-                // rows make the counter show "Отложеных 12" on an orange background.
-                PaysPostponed = connection.Table<Payment>().Where(x => (int)x.Status == (int)PaymentStatus.New).Count();
+                // Only payments with status New are counted. For example, 12 unsent rows make the
+                // counter show "Отложеных 12" on an orange background.
+                PaysPostponed = connection.Table<Payment>().Where(x => x.Status == PaymentStatus.New).Count();
             }
         }
 
@@ -767,8 +765,8 @@ namespace DorvaRa.Droid
                 }
             };
 
-            Button btncle = view.FindViewById<Button>(Resource.Id.btnb);
-            btncle.Click += (sender, e) => { SwitchToInputNumber(); };
+            Button btnb = view.FindViewById<Button>(Resource.Id.btnb);
+            btnb.Click += (sender, e) => { SwitchToInputNumber(); };
 
             // The signing voucher is printed as soon as the confirm screen is shown, before the
             // operator presses OK, so it prints even if the payment is later cancelled with the

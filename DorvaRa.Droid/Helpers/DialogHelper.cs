@@ -11,11 +11,11 @@ namespace DorvaRa.Droid.Helpers
         {
             // Shows the innermost exception's message, so wrapped task or reflection exceptions
             // surface their real cause.
-            string e = ex.GetBaseException().Message;
+            string message = ex.GetBaseException().Message;
 
             new AlertDialog.Builder(context)
                 .SetNegativeButton(Android.Resource.String.Cancel, (sender, args) => { })
-                .SetMessage(e)
+                .SetMessage(message)
                 .SetTitle("Error")
                 .Show();
         }

@@ -59,7 +59,7 @@ namespace DorvaRa.Droid.Services
         }
 
         /// <summary>
-        /// Masks out the S0 group of PayStatus and maps each state to a colour; unknown values fall
+        /// Masks out the CTT digit of PayStatus and maps each state to a colour; unknown values fall
         /// back to PayStat_Undef.
         /// </summary>
         private void PaymentStatusCTT_CellFormatting(PayStatus payStatus, TextView textView)
@@ -67,7 +67,7 @@ namespace DorvaRa.Droid.Services
             Color color;
             switch (payStatus & PayStatus.ptsCTTMask)
             {
-                case PayStatus.ptsCTTConfirmed: color = new Color(-13369853); break;
+                case PayStatus.ptsCTTConfirmed: color = new Color(PayStatusColor.PayStat_Ok); break;
                 case PayStatus.ptsCTTPostponed: color = new Color(PayStatusColor.PayStat_Postponed); break;
                 case PayStatus.ptsCTTPostCnfrmStrt: color = new Color(PayStatusColor.PayStat_PostCnfrmStrt); break;
                 case PayStatus.ptsCTTPostCnfrmFin: color = new Color(PayStatusColor.PayStat_PostCnfrmFin); break;
@@ -83,14 +83,14 @@ namespace DorvaRa.Droid.Services
         }
 
         /// <summary>
-        /// Same scheme as the S0 column but on the S2 bits.
+        /// Same scheme as the CTT column but on the PSC digit.
         /// </summary>
         private void PaymentStatusPSC_CellFormatting(PayStatus payStatus, TextView textView)
         {
             Color color;
             switch (payStatus & PayStatus.ptsPSCMask)
             {
-                case PayStatus.ptsPSCConfirmed: color = new Color(-13369853); break;
+                case PayStatus.ptsPSCConfirmed: color = new Color(PayStatusColor.PayStat_Ok); break;
                 case PayStatus.ptsPSCPostponed: color = new Color(PayStatusColor.PayStat_Postponed); break;
                 case PayStatus.ptsPSCPostCnfrmStrt: color = new Color(PayStatusColor.PayStat_PostCnfrmStrt); break;
                 case PayStatus.ptsPSCPostCnfrmFin: color = new Color(PayStatusColor.PayStat_PostCnfrmFin); break;

@@ -50,10 +50,9 @@ namespace DorvaRa.Droid.Services
 
                         try
                         {
-                            var bytesSent = udpClient.Send(request, request.Length, settings.SiteAddress.Host, port);
+                            udpClient.Send(request, request.Length, settings.SiteAddress.Host, port);
                             udpClient.Connect(settings.SiteAddress.Host, port);
-                            var responseArr = udpClient.Receive(ref remoteIpEndPoint);
-                            return responseArr;
+                            return udpClient.Receive(ref remoteIpEndPoint);
                         }
                         catch (SocketException)
                         {

@@ -94,8 +94,7 @@ namespace DorvaRa.Droid.Services.Printing
 
                     // Every pass waits first, so consecutive attempts are spaced by the delay set
                     // by the previous outcome.
-                    var taskDelay = await TaskDelay(repeatDelay);
-                    if (!taskDelay)
+                    if (!await TaskDelay(repeatDelay))
                         break;
 
                     var res = CreateSocket();
@@ -132,8 +131,7 @@ namespace DorvaRa.Droid.Services.Printing
             {
                 try
                 {
-                    var socket = device.CreateRfcommSocketToServiceRecord(MY_UUID);
-                    mmSocket = socket;
+                    mmSocket = device.CreateRfcommSocketToServiceRecord(MY_UUID);
                 }
                 catch (IOException ioex)
                 {
